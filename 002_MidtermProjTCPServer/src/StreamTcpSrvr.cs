@@ -107,10 +107,13 @@ namespace MidtermProj_TCPServer
                         byte[] data = new byte[4096];
                         int receive = client.Receive(data);
 
+                        //the client sends -1 as a text line, not a size, when it cannot read the file
+                        bool abandoned = System.Text.Encoding.ASCII.GetString(data, 0, receive).Trim() == "-1";
                         //receive the file size
-                        int fileSize = BitConverter.ToInt32(data, 0);
+                        int fileSize = abandoned ? 0 : BitConverter.ToInt32(data, 0);
                         //returns data to client to confirm received the file size
-                        client.Send(System.Text.Encoding.ASCII.GetBytes(receive.ToString()));
+                        if (!abandoned)
+                            client.Send(System.Text.Encoding.ASCII.GetBytes(receive.ToString()));
 
 
                         if (fileSize > 0)
