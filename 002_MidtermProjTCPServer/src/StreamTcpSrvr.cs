@@ -181,7 +181,7 @@ namespace MidtermProj_TCPServer
 
                     fs.Write(data, 0, receive);
                     sum += receive;
-                    percent = sum * 100 / fileSize;
+                    percent = (int)((long)sum * 100 / fileSize);
 
                     string percentage_String = "" + percent;
                     client.Send(System.Text.Encoding.ASCII.GetBytes(percentage_String), percentage_String.Length, SocketFlags.None);
