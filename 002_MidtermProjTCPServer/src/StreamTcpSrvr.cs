@@ -47,6 +47,8 @@ namespace MidtermProj_TCPServer
             for (int i = 0; i < 3; i++)
             {
                 string input = sr.ReadLine();
+                if (input == null || input.Length == 0 || input.ToLower() == "exit")
+                    break;
                 if (input == password)
                 {
                     passed = true;
