@@ -240,24 +240,32 @@ namespace MidtermProj_TCPServer
                 return input;
             }
             int result;
-            switch (operand)
+            try
             {
-                case '+':
-                    result = Int32.Parse(parts[0]) + Int32.Parse(parts[1]);
-                    break;
-                case '-':
-                    result = Int32.Parse(parts[0]) - Int32.Parse(parts[1]);
-                    break;
-                case '*':
-                    result = Int32.Parse(parts[0]) * Int32.Parse(parts[1]);
-                    break;
-                case '/':
-                    result = Int32.Parse(parts[0]) / Int32.Parse(parts[1]);
-                    break;
-                default:
-                    Console.WriteLine(input + "= ?  ERROR!");
-                    result = 0;
-                    break;
+                switch (operand)
+                {
+                    case '+':
+                        result = Int32.Parse(parts[0]) + Int32.Parse(parts[1]);
+                        break;
+                    case '-':
+                        result = Int32.Parse(parts[0]) - Int32.Parse(parts[1]);
+                        break;
+                    case '*':
+                        result = Int32.Parse(parts[0]) * Int32.Parse(parts[1]);
+                        break;
+                    case '/':
+                        result = Int32.Parse(parts[0]) / Int32.Parse(parts[1]);
+                        break;
+                    default:
+                        Console.WriteLine(input + "= ?  ERROR!");
+                        result = 0;
+                        break;
+                }
+            }
+            catch (Exception)
+            {
+                // a missing or non-numeric operand, a leading minus sign, a number past Int32 or division by zero
+                return input + "= ?  ERROR!";
             }
 
             string result_str = input + " = " + result;
