@@ -5,6 +5,17 @@ using System.IO;
 
 namespace MidtermProj_TCPServer
 {
+    //gives the line reader one byte per read, so it never takes the file size or data that follow a line
+    class LineStream : NetworkStream
+    {
+        public LineStream(Socket socket) : base(socket) { }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            return base.Read(buffer, offset, Math.Min(count, 1));
+        }
+    }
+
     class StreamTcpSrvr
     {
         public static void Main()
@@ -32,7 +43,7 @@ namespace MidtermProj_TCPServer
             IPEndPoint clientep = (IPEndPoint)client.RemoteEndPoint;
             Console.WriteLine("Connected with {0} at port {1}", clientep.Address, clientep.Port);
 
-            NetworkStream ns = new NetworkStream(client);
+            NetworkStream ns = new LineStream(client);
 
             StreamReader sr = new StreamReader(ns);
             StreamWriter sw = new StreamWriter(ns);
