@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using MidtermProj_TCPServer;
 using Xunit;
 
@@ -46,15 +48,43 @@ namespace Tests
             return Finish(client);
         }
 
-        static (string server, string client) Session(string input, string folder)
+        static (Process server, string printed) Server(string folder)
         {
             Process server = Start("002_MidtermProjTCPServer", folder);
             string line, printed = "";
             do
                 printed += (line = server.StandardOutput.ReadLine()) + "\n";
             while (line != null && line != "Waiting for a client...");
+            return (server, printed);
+        }
+
+        static (string server, string client) Session(string input, string folder)
+        {
+            var (server, printed) = Server(folder);
             string client = Client(input, folder);
             return (printed + Finish(server), client);
+        }
+
+        static string ReadLine(Socket socket)
+        {
+            string line = "";
+            byte[] one = new byte[1];
+            while (socket.Receive(one) == 1 && one[0] != '\n')
+                line += (char)one[0];
+            return line;
+        }
+
+        // What the client sends for File|NAME before the file data: the line, then the eight
+        // length bytes, both in one write as TCP may deliver them; then the server's reply.
+        static string SendFileCommand(Socket socket, string name, long length)
+        {
+            byte[] line = Encoding.ASCII.GetBytes("File|" + name + "\n");
+            byte[] both = new byte[line.Length + 8];
+            line.CopyTo(both, 0);
+            BitConverter.GetBytes(length).CopyTo(both, line.Length);
+            socket.Send(both);
+            byte[] reply = new byte[16];
+            return Encoding.ASCII.GetString(reply, 0, socket.Receive(reply));
         }
 
         [Fact]
@@ -84,8 +114,8 @@ namespace Tests
         [Fact]
         public void MathIsAnsweredUntilExit()
         {
-            var (server, client) = Session("127.0.0.1\nBELNOTEC\n3+5\nhello\nexit\n", NewFolder());
-            Assert.Contains("\nType a Math expression (e.g., 3+5) or a File name (e.g., File|c:/MyPic.jpg) ...\nServer: 3+5 = 8\nServer: hello\nDisconnecting from server...\n", client);
+            var (server, client) = Session("127.0.0.1\nBELNOTEC\n3+5\n5/0\nhello\nexit\n", NewFolder());
+            Assert.Contains("\nType a Math expression (e.g., 3+5) or a File name (e.g., File|c:/MyPic.jpg) ...\nServer: 3+5 = 8\nServer: 5/0= ?  ERROR!\nServer: hello\nDisconnecting from server...\n", client);
             Assert.EndsWith("\nDisconnected from 127.0.0.1\nServer Log information is saved into file: [C:\\BelvilixServerLog.txt]\n", server);
         }
 
@@ -102,6 +132,28 @@ namespace Tests
             Assert.Contains("\n" + steps + "File transfer completed.\nServer: File transfer succeeded.\n", client);
             Assert.Contains("\n" + steps + "Server: Transfered file is saved as: C://big.bin\n", server);
             Assert.Equal(sent, File.ReadAllBytes(folder + "/C:/big.bin"));
+        }
+
+        [Fact]
+        public void UploadWithstandsHowTcpDeliversItAndReportsALostConnection()
+        {
+            var (server, printed) = Server(NewFolder());
+            using Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            socket.ReceiveTimeout = 20000;
+            socket.Connect(IPAddress.Loopback, 9050);
+            ReadLine(socket);
+            socket.Send(Encoding.ASCII.GetBytes("BELNOTEC\n"));
+            ReadLine(socket);
+            Assert.Equal("8", SendFileCommand(socket, "split.bin", 10));
+            // one chunk of the client's in two parts still gets one progress reply
+            socket.Send(new byte[5]);
+            Thread.Sleep(300);
+            socket.Send(new byte[5]);
+            Assert.Equal("100Server: File transfer succeeded.", ReadLine(socket));
+            Assert.Equal("8", SendFileCommand(socket, "lost.bin", 1000));
+            socket.Send(new byte[100]);
+            socket.Close();
+            Assert.Contains("\nServer: File transfer failed.\nDisconnected from 127.0.0.1\n", Finish(server));
         }
 
         [Fact]

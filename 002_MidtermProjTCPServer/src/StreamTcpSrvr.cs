@@ -191,6 +191,13 @@ namespace MidtermProj_TCPServer
                     byte[] data = new byte[4096];
 
                     int receive = client.Receive(data);
+                    //a chunk of the client's can come in parts: take it whole before sending the one reply it waits for
+                    int got = receive;
+                    while (got > 0 && receive < data.Length && sum + receive < fileSize)
+                    {
+                        got = client.Receive(data, receive, data.Length - receive, SocketFlags.None);
+                        receive += got;
+                    }
 
                     fs.Write(data, 0, receive);
                     sum += receive;
