@@ -183,9 +183,10 @@ namespace MidtermProj_TCPServer
             int percent = 0;
             int prevPercent = 0;
 
+            FileStream fs = null;
             try
             {
-                FileStream fs = new FileStream(filename, FileMode.Create);
+                fs = new FileStream(filename, FileMode.Create);
                 while (true)
                 {
                     byte[] data = new byte[4096];
@@ -222,10 +223,17 @@ namespace MidtermProj_TCPServer
             catch (FileNotFoundException)
             {
                 Console.WriteLine("Sorry, File not found");
+                return "File transfer failed.";
             }
             catch (Exception e)
             {
                 Console.WriteLine("Sorry, Exception: " + e);
+                return "File transfer failed.";
+            }
+            finally
+            {
+                if (fs != null)
+                    fs.Close();
             }
             return "File transfer succeeded.";
         }
