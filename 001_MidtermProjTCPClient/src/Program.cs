@@ -27,7 +27,7 @@ namespace MidtermProj_TCPClient
 
             IPEndPoint ServerEP; //Creating IPEndPoint Object, needed to make connection with the server
 
-            if (IPServer.Length < 1)
+            if (IPServer == null || IPServer.Length < 1)
             {
                 ServerEP = new IPEndPoint(IPHost.AddressList[0], 9050); //If no IP given, will use the IP address of local machine
             }
@@ -75,7 +75,7 @@ namespace MidtermProj_TCPClient
                 sw.WriteLine(stringData);
                 sw.Flush();
 
-                if (stringData.Length > 0 && stringData.ToLower() != "exit")
+                if (stringData != null && stringData.Length > 0 && stringData.ToLower() != "exit")
                 {
                     char[] _split = { '|' };
 
@@ -115,9 +115,10 @@ namespace MidtermProj_TCPClient
             //
             // Create and instance and 
             //a TRY-Catch code block incase file does not exist
+            FileStream instream = null;
             try
             {
-                FileStream instream = new FileStream(filename, FileMode.Open);
+                instream = new FileStream(filename, FileMode.Open);
 
                 // BitConverter gives eight bytes in machine byte order for the long length; the
                 // server must read exactly eight bytes in the same order.
@@ -181,6 +182,11 @@ namespace MidtermProj_TCPClient
                 sw.Flush();
                 Console.WriteLine("Sorry, Exception: " + e);
                 return "Aborted!";
+            }
+            finally
+            {
+                if (instream != null)
+                    instream.Close();
             }
         }
     }
