@@ -137,7 +137,7 @@ namespace Tests
         [Fact]
         public void UploadWithstandsHowTcpDeliversItAndReportsALostConnection()
         {
-            var (server, printed) = Server(NewFolder());
+            var (server, _) = Server(NewFolder());
             using Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             socket.ReceiveTimeout = 20000;
             socket.Connect(IPAddress.Loopback, 9050);
