@@ -17,7 +17,7 @@ namespace MidtermProj_TCPClient
     {
         public static void Main()
         {
-            string readdata,readdata2, stringData; //Creating variables
+            string readdata, stringData; //Creating variables
 
             //Creating End-Point
             IPHostEntry IPHost = Dns.GetHostByName(Dns.GetHostName()); //From the IP address(es) of local machine, contruct an IPHost Object with set of properties
@@ -85,7 +85,7 @@ namespace MidtermProj_TCPClient
                     if (stringData.IndexOf(_split[0]) > 3 && command[0].ToLower() == "file")
                     {
                         //Read File and import to client
-                        readdata2 = ReadFile(sockClient, command[1], sw);
+                        ReadFile(sockClient, command[1], sw);
                     }
 
                     // After an upload this reads the server's closing line for the command.
@@ -168,7 +168,7 @@ namespace MidtermProj_TCPClient
 
                 return "Completed.";
             }
-            catch (FileNotFoundException f)
+            catch (FileNotFoundException)
             {
                 Console.WriteLine("Sorry, File not found");
                 // Sends -1 as a text line so the server can tell the upload was abandoned.
