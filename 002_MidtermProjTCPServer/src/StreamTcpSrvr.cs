@@ -294,8 +294,7 @@ namespace MidtermProj_TCPServer
                 return input + "= ?  ERROR!";
             }
 
-            string result_str = input + " = " + result;
-            return result_str;
+            return input + " = " + result;
         }
     }
 }
