@@ -251,16 +251,16 @@ namespace MidtermProj_TCPServer
             string[] parts = input.Split(delimit);
 
             // Assume that only two numbers only
-            char operand = ' ';     // ' ' means no operation
+            char operation = ' ';     // ' ' means no operation
             // Search for +
             if (input.IndexOf('+') > 0)
-                operand = '+';
+                operation = '+';
             else if (input.IndexOf('-') > 0)
-                operand = '-';
+                operation = '-';
             else if (input.IndexOf('*') > 0)
-                operand = '*';
+                operation = '*';
             else if (input.IndexOf('/') > 0)
-                operand = '/';
+                operation = '/';
             else
             {
                 return input;
@@ -268,7 +268,7 @@ namespace MidtermProj_TCPServer
             int result;
             try
             {
-                switch (operand)
+                switch (operation)
                 {
                     case '+':
                         result = Int32.Parse(parts[0]) + Int32.Parse(parts[1]);
