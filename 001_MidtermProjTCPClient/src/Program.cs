@@ -77,12 +77,12 @@ namespace MidtermProj_TCPClient
 
                 if (stringData != null && stringData.Length > 0 && stringData.ToLower() != "exit")
                 {
-                    char[] _split = { '|' };
+                    char[] delimit = { '|' };
 
-                    string[] command = stringData.Split(_split);
+                    string[] command = stringData.Split(delimit);
                     // The separator must come after the four letters of "file", so "file|x"
                     // matches but "|file" does not.
-                    if (stringData.IndexOf(_split[0]) > 3 && command[0].ToLower() == "file")
+                    if (stringData.IndexOf(delimit[0]) > 3 && command[0].ToLower() == "file")
                     {
                         //Read File and import to client
                         ReadFile(sockClient, command[1], sw);
@@ -136,19 +136,19 @@ namespace MidtermProj_TCPClient
                 while (instream.Position < instream.Length)
                 {
                     byte[] inbuf = new byte[4096];
-                    int remaining = instream.Read(inbuf, 0, inbuf.Length);
+                    int bytes_read = instream.Read(inbuf, 0, inbuf.Length);
                     // Sends only the bytes actually read, so the last partial chunk carries no
                     // trailing zeros.
-                    server.Send(inbuf, remaining, SocketFlags.None);
+                    server.Send(inbuf, bytes_read, SocketFlags.None);
 
-                    total_sent += remaining;
+                    total_sent += bytes_read;
 
                     rec_result = new byte[4096];
                     // Each chunk waits for a progress reply, keeping client and server in lock
                     // step.
                     received = server.Receive(rec_result);
 
-                    string clientdata = Encoding.ASCII.GetString(rec_result, 0, received);
+                    string serverdata = Encoding.ASCII.GetString(rec_result, 0, received);
 
                     // Widening to long before multiplying keeps total_sent * 100 from overflowing
                     // int on files over about 21 MB; e.g. 8192 of 20000 bytes gives 40.
@@ -159,7 +159,7 @@ namespace MidtermProj_TCPClient
                     if (status % 15 == 0 && status != old_status)
                     {
                         old_status = status;
-                        Console.WriteLine("Server: " + clientdata + "%");
+                        Console.WriteLine("Server: " + serverdata + "%");
                     }
                 }
                 //Close File Stream
